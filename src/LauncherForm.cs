@@ -465,6 +465,9 @@ namespace CyvaTor
 
         private void CheckServerAsync()
         {
+            // BeginInvoke below needs the window handle, which Mono does not create before the
+            // form is shown; without it a fast answer crashes the pool thread.
+            if (!IsHandleCreated) CreateHandle();
             // The ping runs on a pool thread so a slow or unreachable host can't freeze the
             // window.
             ThreadPool.QueueUserWorkItem(delegate

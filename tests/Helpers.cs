@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -73,15 +74,30 @@ namespace CyvaTor.Tests
             }
         }
 
-        /// <summary>Runs a form test on its own STA thread, so WinForms installs its own synchronization context there.</summary>
+        /// <summary>
+        /// Runs a form test on the one UI thread that all form tests share: Mono posts the
+        /// BackgroundWorker's events to the thread of the first WinForms synchronization context.
+        /// </summary>
         public static void OnUiThread(Action test)
         {
             Exception failure = null;
-            Thread thread = new Thread(() => { try { test(); } catch (Exception ex) { failure = ex; } });
+            using (ManualResetEvent done = new ManualResetEvent(false))
+            {
+                UiQueue.Add(() => { try { test(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+                done.WaitOne();
+            }
+            if (failure != null) throw new Exception("UI test failed", failure);
+        }
+
+        static readonly BlockingCollection<Action> UiQueue = StartUiThread();
+
+        static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> queue = new BlockingCollection<Action>();
+            Thread thread = new Thread(() => { foreach (Action action in queue.GetConsumingEnumerable()) action(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
-            if (failure != null) throw new Exception("UI test failed", failure);
+            return queue;
         }
     }
 }
