@@ -75,8 +75,8 @@ namespace CyvaTor.Tests
         }
 
         /// <summary>
-        /// Runs a form test on the one UI thread that all form tests share: Mono posts the
-        /// BackgroundWorker's events to the thread of the first WinForms synchronization context.
+        /// Runs a test that creates controls on the one UI thread that all such tests share: Mono
+        /// posts the BackgroundWorker's events to the thread that created the first control.
         /// </summary>
         public static void OnUiThread(Action test)
         {

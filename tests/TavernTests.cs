@@ -29,16 +29,19 @@ namespace CyvaTor.Tests
         public void InvalidSceneIsRejectedAndTheLoadedSceneKept(string valid, string invalid)
         {
             string folder = SceneCopy();
-            using (TavernScene scene = new TavernScene())
+            Helpers.OnUiThread(() =>
             {
-                scene.LoadScene(folder);
-                object loaded = Helpers.Field<object>(scene, "scene");
-                string json = File.ReadAllText(Path.Combine(folder, "scene.json"));
-                Assert.Contains(valid, json);
-                File.WriteAllText(Path.Combine(folder, "scene.json"), json.Replace(valid, invalid));
-                Assert.Throws<InvalidDataException>(() => scene.LoadScene(folder));
-                Assert.Same(loaded, Helpers.Field<object>(scene, "scene"));
-            }
+                using (TavernScene scene = new TavernScene())
+                {
+                    scene.LoadScene(folder);
+                    object loaded = Helpers.Field<object>(scene, "scene");
+                    string json = File.ReadAllText(Path.Combine(folder, "scene.json"));
+                    Assert.Contains(valid, json);
+                    File.WriteAllText(Path.Combine(folder, "scene.json"), json.Replace(valid, invalid));
+                    Assert.Throws<InvalidDataException>(() => scene.LoadScene(folder));
+                    Assert.Same(loaded, Helpers.Field<object>(scene, "scene"));
+                }
+            });
         }
 
         [Fact]
