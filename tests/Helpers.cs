@@ -19,15 +19,23 @@ namespace CyvaTor.Tests
         public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string[] Clients = { "otclient_dx_x64.exe", "otclient_gl_x64.exe", "otclient_gl_x64_wine.exe" };
 
-        /// <summary>A fresh client root holding the stand-in clients and the given launcher.ini and launcher-user.ini.</summary>
-        public static string Root(string ini, string prefs = "Language=pl")
+        /// <summary>A fresh client root holding the stand-in clients, the given launcher.ini and Polish chosen in launcher-user.ini.</summary>
+        public static string Root(string ini)
         {
             string root = Path.Combine(Path.GetTempPath(), "cyvator-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             foreach (string name in Clients) File.Copy(Path.Combine(Output, "GameClient.exe"), Path.Combine(root, name));
             File.WriteAllText(Path.Combine(root, "launcher.ini"), ini);
-            if (prefs != null) File.WriteAllText(Path.Combine(root, "launcher-user.ini"), prefs);
+            File.WriteAllText(Path.Combine(root, "launcher-user.ini"), "Language=pl");
             return root;
+        }
+
+        /// <summary>Copies the shipped tavern scene (scene.json and its images) into the folder and returns it.</summary>
+        public static string CopyScene(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(Output, "data", "images", "launcher-tavern"))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            return folder;
         }
 
         public static int FreePort()

@@ -210,9 +210,7 @@ namespace CyvaTor.Tests
         [Fact]
         public void TavernSceneLoadsAndAnInvalidSceneIsLoggedWhileTheLauncherRuns()
         {
-            string root = Helpers.Root(Offline), scene = Path.Combine(root, "data", "images", "launcher-tavern");
-            Directory.CreateDirectory(scene);
-            foreach (string file in Directory.GetFiles(Path.Combine(Helpers.Output, "data", "images", "launcher-tavern"))) File.Copy(file, Path.Combine(scene, Path.GetFileName(file)));
+            string root = Helpers.Root(Offline), scene = Helpers.CopyScene(Path.Combine(root, "data", "images", "launcher-tavern"));
             WithForm(root, form => Assert.NotNull(Helpers.Field<object>(Helpers.Field<TavernScene>(form, "tavern"), "scene")));
             File.WriteAllText(Path.Combine(scene, "scene.json"), "{\"width\": 640, \"height\": 480}");
             WithForm(root, form =>

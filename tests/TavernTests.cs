@@ -6,14 +6,6 @@ namespace CyvaTor.Tests
 {
     public class TavernTests
     {
-        static string SceneCopy()
-        {
-            string folder = Path.Combine(Helpers.Root(""), "scene");
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(Path.Combine(Helpers.Output, "data", "images", "launcher-tavern"))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            return folder;
-        }
-
         [Theory]
         [InlineData("\"width\": 1200", "\"width\": 1000")]
         [InlineData("\"background\": \"background.png\"", "\"background\": \"atlas.png\"")]
@@ -28,7 +20,7 @@ namespace CyvaTor.Tests
         [InlineData("[900, 600]", "[1200, 600]")]
         public void InvalidSceneIsRejectedAndTheLoadedSceneKept(string valid, string invalid)
         {
-            string folder = SceneCopy();
+            string folder = Helpers.CopyScene(Path.Combine(Helpers.Root(""), "scene"));
             Helpers.OnUiThread(() =>
             {
                 using (TavernScene scene = new TavernScene())
