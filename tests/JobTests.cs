@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -176,8 +178,13 @@ namespace CyvaTor.Tests
             WithForm(root, form =>
             {
                 Assert.Equal("CHECK FILES", Button(form, "repairButton").Text);
+                Assert.False(Button(form, "websiteButton").Enabled);
+                List<string> repainted = new List<string>();
+                foreach (string name in new[] { "playButton", "repairButton", "websiteButton" })
+                    Button(form, name).Invalidated += (sender, e) => repainted.Add(name);
                 Helpers.Click(Button(form, "polishButton"));
                 Assert.Equal("SPRAWDŹ PLIKI", Button(form, "repairButton").Text);
+                Assert.Equal(new[] { "playButton", "repairButton", "websiteButton" }, repainted.Distinct().OrderBy(name => name));
             });
             Assert.Contains("Language=pl", File.ReadAllLines(Path.Combine(root, "launcher-user.ini")));
         }
