@@ -179,12 +179,13 @@ namespace CyvaTor.Tests
             {
                 Assert.Equal("CHECK FILES", Button(form, "repairButton").Text);
                 Assert.False(Button(form, "websiteButton").Enabled);
+                string[] names = { "playButton", "repairButton", "websiteButton" };
                 List<string> repainted = new List<string>();
-                foreach (string name in new[] { "playButton", "repairButton", "websiteButton" })
+                foreach (string name in names)
                     Button(form, name).Invalidated += (sender, e) => repainted.Add(name);
                 Helpers.Click(Button(form, "polishButton"));
                 Assert.Equal("SPRAWDŹ PLIKI", Button(form, "repairButton").Text);
-                Assert.Equal(new[] { "playButton", "repairButton", "websiteButton" }, repainted.Distinct().OrderBy(name => name));
+                Assert.Equal(names, repainted.Distinct().OrderBy(name => name));
             });
             Assert.Contains("Language=pl", File.ReadAllLines(Path.Combine(root, "launcher-user.ini")));
         }
