@@ -164,7 +164,8 @@ namespace CyvaTor
             try
             {
                 // An exception from Load, Validate or any step below lands in the catch, which
-                // shows a configuration error and leaves play disabled.
+                // shows a configuration error and leaves play disabled. When Load itself failed,
+                // repair and the link buttons, which read config, are disabled as well.
                 config = LauncherConfig.Load(Path.Combine(root, "launcher.ini"));
                 config.Validate(root);
                 selectedRenderer = LoadRendererPreference();
@@ -181,7 +182,7 @@ namespace CyvaTor
                 if (config.AutoCheck) StartUpdate(false);
                 else { SetStatus("Gotowy do sprawdzenia plików.", 0); SetReady(true); }
             }
-            catch (Exception ex) { SetStatus("Błąd konfiguracji: " + ex.Message, 0); SetReady(false); }
+            catch (Exception ex) { SetStatus("Błąd konfiguracji: " + ex.Message, 0); SetReady(false); if (config == null) repairButton.Enabled = discordButton.Enabled = websiteButton.Enabled = false; }
         }
 
         // Freezes the scene at the given preview time.
@@ -535,11 +536,12 @@ namespace CyvaTor
             foreach (string line in File.ReadAllLines(preferences, Encoding.UTF8))
             {
                 string trimmed = line.Trim();
-                // The first Renderer line holding GL or WINE decides the result. Any other value
-                // keeps scanning and ends at the same default as a missing file.
+                // The first Renderer line holding DX, GL or WINE decides the result. Any other
+                // value keeps scanning and ends at the same default as a missing file.
                 if (trimmed.StartsWith("Renderer=", StringComparison.OrdinalIgnoreCase))
                 {
                     string value = trimmed.Substring("Renderer=".Length).Trim();
+                    if (string.Equals(value, "DX", StringComparison.OrdinalIgnoreCase)) return "DX";
                     if (string.Equals(value, "GL", StringComparison.OrdinalIgnoreCase)) return "GL";
                     if (string.Equals(value, "WINE", StringComparison.OrdinalIgnoreCase)) return "WINE";
                 }
@@ -610,11 +612,12 @@ namespace CyvaTor
             return new Label { Text=text, Font=new Font("Consolas",size,style), ForeColor=color, BackColor=Color.Transparent, AutoSize=false };
         }
 
-        private void BeginDrag(object sender,MouseEventArgs e){ if(e.Button==MouseButtons.Left){dragging=true;dragOrigin=new Point(e.X,e.Y);} }
+        private void BeginDrag(object sender,MouseEventArgs e){ if(e.Button==MouseButtons.Left){dragging=true;dragOrigin=PointToClient(((Control)sender).PointToScreen(e.Location));} }
         /// <summary>
-        /// The cursor's screen position minus the press offset keeps the grabbed point under the
-        /// cursor. Example: a press at (100, 10) on the top bar with the cursor at screen (600,
-        /// 300) puts the window at (500, 290).
+        /// The cursor's screen position minus the press offset, taken in form coordinates so the
+        /// title works like the bar, keeps the grabbed point under the cursor. Example: a press at
+        /// (100, 10) on the top bar with the cursor at screen (600, 300) puts the window at (500,
+        /// 290).
         /// </summary>
         private void ContinueDrag(object sender,MouseEventArgs e){ if(!dragging)return; Point p=((Control)sender).PointToScreen(e.Location); Location=new Point(p.X-dragOrigin.X,p.Y-dragOrigin.Y); }
         private void EndDrag(object sender,MouseEventArgs e){ dragging=false; }

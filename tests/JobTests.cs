@@ -255,5 +255,19 @@ namespace CyvaTor.Tests
                 Assert.False(Button(form, "playButton").Enabled);
             });
         }
+
+        [Fact]
+        public void UnreadableConfigurationDisablesTheButtonsThatReadIt()
+        {
+            string root = Helpers.Root(Offline);
+            // Another program holds launcher.ini open, so Load throws and no config exists.
+            using (new FileStream(Path.Combine(root, "launcher.ini"), FileMode.Open, FileAccess.Read, FileShare.None))
+                WithForm(root, form =>
+                {
+                    Assert.StartsWith("Błąd konfiguracji: ", Status(form));
+                    Assert.False(Button(form, "discordButton").Enabled);
+                    Assert.False(Button(form, "websiteButton").Enabled);
+                });
+        }
     }
 }
