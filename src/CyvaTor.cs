@@ -616,7 +616,7 @@ namespace CyvaTor
     /// Data-only types with lowercase settable properties and no behaviour; array properties stay
     /// null unless assigned, so any reader must allow for missing layers, lights or embers.
     /// </summary>
-    internal sealed class TavernFrame
+    internal sealed class TavernSceneDefinition
     {
         public int width { get; set; }
         public int height { get; set; }
@@ -629,8 +629,8 @@ namespace CyvaTor
     internal sealed class TavernEmber { public int x { get; set; } public int y { get; set; } public int width { get; set; } public int height { get; set; } }
     internal sealed class TavernLight { public int x { get; set; } public int y { get; set; } public int radius { get; set; } public bool sparks { get; set; } public double strength { get; set; } }
     /// <summary>
-    /// frames, reverseFrames and path are jagged int arrays, and no code shown here interprets
-    /// their contents.
+    /// frames and reverseFrames hold atlas rectangles as x, y, width, height, and path holds x, y
+    /// points in scene units.
     /// </summary>
     internal sealed class TavernLayer
     {

@@ -22,7 +22,7 @@ namespace CyvaTor
         /// <summary>
         /// Stays null until a LoadScene call passes every check; OnPaint and SetRunning test it.
         /// </summary>
-        TavernFrame scene;
+        TavernSceneDefinition scene;
         Bitmap backdrop;
         Bitmap atlas;
         readonly Timer timer = new Timer();
@@ -71,7 +71,7 @@ namespace CyvaTor
             Bitmap newBackdrop = null, newAtlas = null; bool transferred = false;
             try
             {
-                var value = new JavaScriptSerializer().Deserialize<TavernFrame>(File.ReadAllText(definition));
+                var value = new JavaScriptSerializer().Deserialize<TavernSceneDefinition>(File.ReadAllText(definition));
                 if (value == null || value.width != 1200 || value.height != 900) throw new InvalidDataException("Tavern scene must be 1200x900.");
                 // Both images are read before the layer checks, so frame rectangles can be tested
                 // against the atlas size.
