@@ -377,7 +377,7 @@ namespace CyvaTor
             // and the version saved by an earlier completed run equals the manifest version.
             bool fastScan = !fullScan && !string.IsNullOrWhiteSpace(installedVersion) && string.Equals(installedVersion, manifest.Version, StringComparison.OrdinalIgnoreCase);
             LauncherLog.Write("Remote version=" + manifest.Version + ", local version=" + (string.IsNullOrWhiteSpace(installedVersion) ? "<none>" : installedVersion) + ", fastScan=" + fastScan + ".");
-            List<ManifestEntry> missing = new List<ManifestEntry>();
+            List<ManifestEntry> stale = new List<ManifestEntry>();
             for (int index = 0; index < manifest.Files.Count; index++)
             {
                 ManifestEntry entry = manifest.Files[index];
@@ -390,7 +390,7 @@ namespace CyvaTor
                     // right size is hashed unless fast scan is on.
                     current = info.Length == entry.Size && (fastScan || HashMatches(local, entry.Sha256));
                 }
-                if (!current) missing.Add(entry);
+                if (!current) stale.Add(entry);
                 // Checking fills 3-20 percent. With 10 files, the fifth (index 4) gives 3 +
                 // (int)(17.0 * 5 / 10) = 11. The Count == 0 test avoids dividing by zero for an
                 // empty manifest.
@@ -399,10 +399,10 @@ namespace CyvaTor
             }
             // With nothing to fetch, the remote version is still recorded, which enables fast
             // scans on later runs.
-            if (missing.Count == 0) { SaveVersion(manifest.Version); worker.ReportProgress(100, new UpdateProgress { Percent = 100, Message = "Wszystkie pliki są aktualne." }); return result; }
-            for (int index = 0; index < missing.Count; index++)
+            if (stale.Count == 0) { SaveVersion(manifest.Version); worker.ReportProgress(100, new UpdateProgress { Percent = 100, Message = "Wszystkie pliki są aktualne." }); return result; }
+            for (int index = 0; index < stale.Count; index++)
             {
-                ManifestEntry entry = missing[index];
+                ManifestEntry entry = stale[index];
                 string local = LauncherConfig.SafeLocalPath(root, entry.RelativePath);
                 // The download goes to a sibling temporary name so a partial transfer does not
                 // overwrite the live file; any leftover from an earlier failed run is deleted
@@ -413,9 +413,9 @@ namespace CyvaTor
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
                 if (File.Exists(temporary)) File.Delete(temporary);
                 Uri uri = BuildFileUri(baseUrl, entry.RelativePath);
-                // Downloading fills 20-95 percent, measured before each file. With 4 missing
+                // Downloading fills 20-95 percent, measured before each file. With 4 stale
                 // files, the third (index 2) reports 20 + (int)(75.0 * 2 / 4) = 57.
-                worker.ReportProgress(20 + (int)(75.0 * index / missing.Count), new UpdateProgress { Percent = 20 + (int)(75.0 * index / missing.Count), Message = "Pobieranie: " + entry.RelativePath });
+                worker.ReportProgress(20 + (int)(75.0 * index / stale.Count), new UpdateProgress { Percent = 20 + (int)(75.0 * index / stale.Count), Message = "Pobieranie: " + entry.RelativePath });
                 using (WebClient client = CreateWebClient(60000)) client.DownloadFile(uri, temporary);
                 FileInfo downloaded = new FileInfo(temporary);
                 // Size is checked first, so a wrong-length file is rejected without hashing it.
