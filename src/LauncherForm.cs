@@ -150,9 +150,9 @@ namespace CyvaTor
                 if (File.Exists(prefsPath))
                     foreach (string line in File.ReadAllLines(prefsPath))
                     {
-                        string l = line.Trim();
-                        if (string.Equals(l, "Language=en", StringComparison.OrdinalIgnoreCase)) language = "en";
-                        else if (string.Equals(l, "Language=pl", StringComparison.OrdinalIgnoreCase)) language = "pl";
+                        string trimmed = line.Trim();
+                        if (string.Equals(trimmed, "Language=en", StringComparison.OrdinalIgnoreCase)) language = "en";
+                        else if (string.Equals(trimmed, "Language=pl", StringComparison.OrdinalIgnoreCase)) language = "pl";
                     }
             }
             catch (Exception ex) { LauncherLog.Write("Language load failed: " + ex.Message); }
@@ -514,8 +514,7 @@ namespace CyvaTor
             {
                 // The configured executable for the chosen renderer is resolved against root
                 // through SafeLocalPath.
-                string rendererPath = config.GetClientExecutable(selectedRenderer);
-                string executable = LauncherConfig.SafeLocalPath(root, rendererPath);
+                string executable = LauncherConfig.SafeLocalPath(root, config.GetClientExecutable(selectedRenderer));
                 // With UseShellExecute false the executable is started directly. The working
                 // directory is root, so relative paths used by the client resolve there.
                 ProcessStartInfo info = new ProcessStartInfo(executable){WorkingDirectory=root, UseShellExecute=false};
