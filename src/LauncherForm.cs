@@ -582,8 +582,6 @@ namespace CyvaTor
         /// </summary>
         private void OpenUrl(string url) { if (string.IsNullOrWhiteSpace(url)) return; try { Process.Start(url); } catch { } }
 
-        #region Language support
-
         private void PaintBackground(object sender, PaintEventArgs e)
         {
             // Fills the area behind the left column. The rectangle is multiplied by interfaceScale
@@ -617,6 +615,8 @@ namespace CyvaTor
         /// </summary>
         private void ContinueDrag(object sender,MouseEventArgs e){ if(!dragging)return; Point p=((Control)sender).PointToScreen(e.Location); Location=new Point(p.X-dragOrigin.X,p.Y-dragOrigin.Y); }
         private void EndDrag(object sender,MouseEventArgs e){ dragging=false; }
+
+        #region Language support
 
         private void SelectLanguage(string value)
         {
