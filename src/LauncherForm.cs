@@ -71,7 +71,7 @@ namespace CyvaTor
         /// </summary>
         private readonly Dictionary<Control, string> originalTexts = new Dictionary<Control, string>();
         /// <summary>
-        /// Press position in the pressed control's own coordinates, kept for the whole drag.
+        /// Press position in form coordinates, kept for the whole drag.
         /// </summary>
         private Point dragOrigin;
         /// <summary>
